@@ -513,7 +513,9 @@ namespace TalroRix
 				composite += "\r\n";
 				composite += msg;
 				textBox1.Text = composite;
-				// Keeps the newest entry in view.
+				// Keeps the newest entry in view: setting Text puts the caret at the start, so it
+				// goes to the end first.
+				textBox1.SelectionStart = composite.Length;
 				textBox1.ScrollToCaret();
 			}
 			m_index++;

@@ -49,5 +49,23 @@ namespace TalroRix.Tests
 			Assert.Same(error, m_catcher.Exception);
 			Assert.Equal(1, m_dataReady);
 		}
+
+		[Fact]
+		public void ListAppendsEachErrorAndKeepsTheNewestInView()
+		{
+			m_catcher.DisplayFormat = DisplayFormat.List;
+			TextBox list = m_catcher.Controls.OfType<TextBox>().Single();
+
+			for(int i = 1; i <= 8; i++)
+			{
+				Diagram.ReportException(m_block, new Exception("error " + i));
+			}
+
+			string[] lines = list.Text.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+			Assert.Equal(8, lines.Length);
+			Assert.Equal("Exception: Form1.block1: error 1", lines[0]);
+			Assert.Equal("Exception: Form1.block1: error 8", lines[7]);
+			Assert.Equal(list.Text.Length, list.SelectionStart);
+		}
 	}
 }
