@@ -44,6 +44,7 @@ namespace TalroRix
 					{
 						value = dlg.FileName;
 					}
+					dlg.Dispose();
 				}
 			}
 
