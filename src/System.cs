@@ -509,8 +509,7 @@ namespace TalroRix
 			}
 			else
 			{
-				string text = textBox1.Text;
-				string composite = text;
+				string composite = textBox1.Text;
 				composite += "\r\n";
 				composite += msg;
 				textBox1.Text = composite;
