@@ -7,7 +7,7 @@ namespace TalroRix
 	internal class ReadOnlyTextBox : TextBox
 	{
 		private const int wmKeyDown = 0x100;
-		private const int tabKey = 9;
+		private const int tabKey = (int)Keys.Tab;
 
 		// Disable all keystrokes, except for the TAB key.
 		override public bool PreProcessMessage(ref System.Windows.Forms.Message msg)
